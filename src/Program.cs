@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 class Program
 {
     // Base URL
-    private const string baseUrl = "https://downloads.example/metahunt/data/bin/launcher_win/";
+    private static readonly string baseUrl = Environment.GetEnvironmentVariable("UPDATE_BASE_URL") ?? "https://downloads.example/metahunt/data/bin/launcher_win/";
     private const string startExe = "mhuntla.exe";
 
     static async Task Main(string[] args)
