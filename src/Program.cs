@@ -16,6 +16,8 @@ class Program
     static async Task Main(string[] args)
     {
         bool noUpdateMode = args.Length > 0 && args[0] == "noupdate";
+        // Hashes and files are kept beside the updater, as is the launcher
+        Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
         string hashFilePath = "hashes.json";
 
         // Download the hash file
@@ -30,6 +32,7 @@ class Program
         JObject hashData = JObject.Parse(json);
 
         bool needsUpdate = false;
+        bool downloadFailed = false;
 
         foreach (var kvp in hashData)
         {
@@ -53,6 +56,7 @@ class Program
                     if (!await DownloadFileAsync(fileUrl, filePath))
                     {
                         Console.WriteLine($"Failed to download {filePath}");
+                        downloadFailed = true;
                     }
                 }
             }
@@ -62,9 +66,9 @@ class Program
         {
             Console.WriteLine(needsUpdate ? 1 : 0);
         }
-        else
+        else if (!downloadFailed)
         {
-            // Launch mhuntla.exe
+            // Launch mhuntla.exe once every file is up to date
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
             {
                 FileName = AppDomain.CurrentDomain.BaseDirectory + startExe,
